@@ -75,7 +75,7 @@ namespace Lanratra.VPN
             }
 
             MarkSeen();
-            ToastService.Show("Lanratra adapter installed.", isSuccess: false);
+            ToastService.Show("Lanratra adapter installed.", alsoNotify: false);
             Continue();
         }
 

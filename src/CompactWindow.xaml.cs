@@ -182,7 +182,7 @@ namespace Lanratra.VPN
             if (Settings.Default.StartMinimisedToTray)
             {
                 Hide();
-                ToastService.Show("Lanratra is still running. The tunnel stays up.", isSuccess: true);
+                ToastService.Show("Lanratra is still running. The tunnel stays up.", alsoNotify: true);
             }
             else
             {

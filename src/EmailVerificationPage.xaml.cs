@@ -341,7 +341,7 @@ namespace Lanratra.VPN
                             session.Email ?? userEmail);
 
                         ActivityLogService.LogEmailVerification(userEmail);
-                        _ = SubscriptionSyncService.Start();
+                        SubscriptionSyncService.Start();
                     }
                     else
                     {

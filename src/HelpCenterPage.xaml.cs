@@ -75,7 +75,7 @@ namespace Lanratra.VPN
             try
             {
                 // Navigate to legal page with Privacy Policy content
-                NavigationService?.Navigate(new LegalPage(isPrivacyPolicy: true, backTarget: () => new HelpCenterPage()));
+                NavigationService?.Navigate(new LegalPage(showPrivacy: true, returnTo: () => new HelpCenterPage()));
             }
             catch (System.Exception ex)
             {
@@ -88,7 +88,7 @@ namespace Lanratra.VPN
             try
             {
                 // Navigate to legal page with Terms & Conditions content
-                NavigationService?.Navigate(new LegalPage(isPrivacyPolicy: false, backTarget: () => new HelpCenterPage()));
+                NavigationService?.Navigate(new LegalPage(showPrivacy: false, returnTo: () => new HelpCenterPage()));
             }
             catch (System.Exception ex)
             {

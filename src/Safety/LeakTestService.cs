@@ -95,7 +95,7 @@ namespace Lanratra.VPN.Safety
 
             // The four probes run at the same time. The whole test therefore takes about as long
             // as the slowest one, which is bounded at roughly 6 seconds each.
-            Task<JObject> whoTask = GetJsonAsync(Lanratra.VPN.Services.ApiConfig.ApiBaseUrl + "/tools/whoami", null, token);
+            Task<JObject> whoTask = GetJsonAsync(ApiConfig.ApiBaseUrl + "/tools/whoami", null, token);
             Task<string> resolverTask = ResolverAddressAsync(token);
             Task<string> v6Task = Ipv6AddressAsync(token);
             Task<List<string>> configuredTask = Task.Run(() => ConfiguredDnsServers());
@@ -123,7 +123,7 @@ namespace Lanratra.VPN.Safety
                 // Cast to object[] so the JArray gets one string entry per address rather than the
                 // list as a single value.
                 JObject body = new JObject { ["ips"] = new JArray(extras.Cast<object>().ToArray()) };
-                JObject lookup = await GetJsonAsync(Lanratra.VPN.Services.ApiConfig.ApiBaseUrl + "/tools/lookup", body, token).ConfigureAwait(false);
+                JObject lookup = await GetJsonAsync(ApiConfig.ApiBaseUrl + "/tools/lookup", body, token).ConfigureAwait(false);
                 JArray rows = (lookup?["data"] as JArray);
                 if (rows != null)
                 {

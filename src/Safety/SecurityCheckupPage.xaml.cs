@@ -331,7 +331,7 @@ namespace Lanratra.VPN.Safety
 		{
 			try
 			{
-				if (item.Fix == FixAction.None)
+				if (item.Fix == CheckupFix.None)
 				{
 					await LanratraDialog.TellAsync(DialogTone.Neutral, null, item.Title, item.HowToFix, "Got it", null);
 					return;

@@ -360,8 +360,8 @@ namespace Lanratra.VPN.Services
                     continue;
                 }
 
-                LegalBlockKind kind = tag == "li" ? LegalBlockKind.ListItem
-                    : tag == "h3" ? LegalBlockKind.Note
+                LegalBlockKind kind = tag == "li" ? LegalBlockKind.Bullet
+                    : tag == "h3" ? LegalBlockKind.SubHeading
                     : LegalBlockKind.Paragraph;
 
                 List<LegalRun> runs = ReadRuns(inner);

@@ -1,5 +1,4 @@
 using Lanratra.VPN.Services;
-using SharpVectors.Converters;
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -525,7 +524,7 @@ namespace Lanratra.VPN.Services
                 await subs.GetCurrentSubscriptionAsync(token, forceRefresh: true).ConfigureAwait(false);
                 await subs.GetCurrentUserAsync(token).ConfigureAwait(false);
                 await TrialStatusService.GetAsync(forceRefresh: true).ConfigureAwait(false);
-                await Lanratra.VPN.Utils.SubscriptionSyncService.SyncNowAsync().ConfigureAwait(false);
+                await SubscriptionSyncService.SyncNowAsync().ConfigureAwait(false);
                 Lanratra.VPN.Safety.SafetyNav.InvalidatePlan();
             }
             catch (Exception)
