@@ -1,6 +1,8 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Media;
+using Atom.Core.Models;
 
 namespace Lanratra.VPN.Models
 {
@@ -16,6 +18,17 @@ namespace Lanratra.VPN.Models
         private int _ms;
         public string CountryCode { get; set; }
         public string Name { get; set; }
+
+        /// <summary>
+        /// The city rows under a country row. Empty on a city row and on a country whose cities
+        /// are not known; whoever changes it calls Changed, so HasCities refreshes too.
+        /// </summary>
+        public ObservableCollection<ServerLocation> Cities { get; } = new ObservableCollection<ServerLocation>();
+        public bool HasCities { get { return Cities.Count > 0; } }
+
+        // Set on a city row only: the country row it sits under, and the SDK's city.
+        public ServerLocation Parent { get; set; }
+        public City City { get; set; }
 
         /// <summary>
         /// The equality guard skips redundant change events, since each one refreshes every binding

@@ -73,6 +73,17 @@ namespace Lanratra.VPN.Models
         /// </summary>
         [JsonProperty("isTrial")]
         public bool IsTrial { get; set; }
+
+        /// <summary>
+        /// True when a reseller bills this account, so plan changes go through the reseller and
+        /// the purchase stops before checkout.
+        /// </summary>
+        [JsonProperty("resellerBound")]
+        public bool ResellerBound { get; set; }
+
+        // The reseller's contact details, shown in place of the checkout.
+        [JsonProperty("resellerContactText")]
+        public string ResellerContactText { get; set; }
     }
 
     public class DedicatedIP
