@@ -23,6 +23,19 @@ namespace Lanratra.VPN
         {
             get
             {
+                // appSettings ApiBaseUrl, when set, points the client at another backend.
+                string configured = null;
+                try
+                {
+                    configured = System.Configuration.ConfigurationManager.AppSettings["ApiBaseUrl"];
+                }
+                catch
+                {
+                }
+
+                if (!string.IsNullOrWhiteSpace(configured))
+                    return configured.Trim().TrimEnd('/');
+
                 // Development and Production share a URL; only Staging points elsewhere.
                 switch (CurrentEnvironment)
                 {
