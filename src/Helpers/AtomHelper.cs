@@ -944,6 +944,24 @@ namespace Lanratra.VPN.Helpers
             }
         }
 
+        /// <summary>The cached countries, or null before they are loaded; never asks the SDK.</summary>
+        internal static List<Country> PeekCountries()
+        {
+            lock (_cacheLock)
+            {
+                return _cachedCountries;
+            }
+        }
+
+        /// <summary>The cached cities, or null before they are loaded; never asks the SDK.</summary>
+        internal static List<City> PeekCities()
+        {
+            lock (_cacheLock)
+            {
+                return _cachedCities;
+            }
+        }
+
         internal static List<Channel> GetChannels()
         {
             try

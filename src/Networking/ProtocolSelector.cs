@@ -34,9 +34,9 @@ namespace Lanratra.VPN.Networking
             // The WireGuard and OpenVPN UDP handshake budgets are 1200 ms each, TCP/443 gets 1500
             // ms, and all three share the 5 s linked token, so a caller cancel or the global
             // timeout stops every probe.
-            var wgTask = _prober.ProbeWireGuardAsync(server, wgHandshakeMs: 1200, ct: cts.Token);
-            var udpTask = _prober.ProbeOpenVpnUdpAsync(server, handshakeMs: 1200, ct: cts.Token);
-            var tcpTask = _prober.ProbeOpenVpnTcp443Async(server, connectMs: 1500, ct: cts.Token);
+            var wgTask = _prober.ProbeWireGuardAsync(server, timeoutMs: 1200, ct: cts.Token);
+            var udpTask = _prober.ProbeOpenVpnUdpAsync(server, timeoutMs: 1200, ct: cts.Token);
+            var tcpTask = _prober.ProbeOpenVpnTcp443Async(server, timeoutMs: 1500, ct: cts.Token);
 
             var tasks = new[] { wgTask, udpTask, tcpTask };
             var results = new ProbeResult[3];

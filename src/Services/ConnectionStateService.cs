@@ -41,6 +41,14 @@ namespace Lanratra.VPN.Services
         public static string ExitIp { get; private set; }
         public static string Protocol { get; private set; }
 
+        /// <summary>The connected server's country, as the SDK reports it once the tunnel is up.</summary>
+        public static string ServerCountry { get; private set; }
+
+        static ConnectionStateService()
+        {
+            VpnEngine.Located += location => ServerCountry = location?.Country?.Name;
+        }
+
         /// <summary>Record what is behind the current state. Raises Changed only when something differs.</summary>
         public static void Describe(string serverName, string exitIp, string protocol)
         {
@@ -102,7 +110,10 @@ namespace Lanratra.VPN.Services
             if (state == ConnectPhase.On && _state != ConnectPhase.On)
                 _connectedAtUtc = DateTime.UtcNow;
             else if (state != ConnectPhase.On)
+            {
                 _connectedAtUtc = null;
+                ServerCountry = null;
+            }
 
             _state = state;
             // The reason is cleared by any state other than Err.
