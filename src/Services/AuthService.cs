@@ -25,12 +25,16 @@ namespace Lanratra.VPN.Services
             // Use the shared client rather than constructing another HttpClient.
             _httpClient = ApiClient.Http;
         }
+		/// <summary>Why the last LoginAsync failed; null after a success or a network failure.</summary>
+		public ApiError LastError { get; private set; }
+
 		/// <summary>
 		/// Reports success only when the server says so and returns a non-empty token, which is
-		/// stored before returning true.
+		/// stored with its refresh token, expiry and user before returning true.
 		/// </summary>
 		public async Task<bool> LoginAsync(string email, string password)
         {
+			LastError = null;
 			try
 			{
 				var loginData = new { Email = email, Password = password };
@@ -46,19 +50,21 @@ namespace Lanratra.VPN.Services
 					var responseString = await response.Content.ReadAsStringAsync();
 				
 					var loginResponse = JsonConvert.DeserializeObject<LoginResponse>(responseString);
+					var session = ApiErrors.ExtractSession(responseString);
 				
 					if (loginResponse?.Success == true)
 					{
-						if (!string.IsNullOrEmpty(loginResponse.Data?.Token))
+						if (session.HasToken)
 						{
-							// Persist the token via the centralized token manager
-							AuthTokenManager.CurrentToken = loginResponse.Data.Token;
+							// Persist the session via the centralized token manager
+							AuthTokenManager.SaveTokens(session.AccessToken, session.RefreshToken,
+								session.ExpiresIn, session.UserId, session.Email ?? email);
 							return true;
 						}
 					}
 				}
 
-				await response.Content.ReadAsStringAsync();
+				LastError = await ApiErrors.ParseAsync(response);
 				return false;
 			}
 			catch (Exception)
