@@ -181,13 +181,11 @@ namespace Lanratra.VPN
                 if (sessions != null)
                     SessionCacheManager.Set(DevicesCacheKey, sessions, 1440);
             }
-            catch (Exception)
-            {
-                // When the fetch fails with no cache, sessions is still null and an empty list is
-                // rendered. A failed refresh with a cache leaves the current list on screen.
-                if (cached != null) return;   // offline: keep the cached list
-            }
+            catch (Exception) { }
 
+            // The service answers null when the list could not be loaded. With no cache an empty
+            // list is rendered; a failed refresh with a cache leaves the current list on screen.
+            if (sessions == null && cached != null) return;   // offline: keep the cached list
             RenderDevices(sessions);
         }
 

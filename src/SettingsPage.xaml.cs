@@ -56,6 +56,9 @@ namespace Lanratra.VPN
 
             SelectProtocol(ProtocolPreference.Current);
 
+            // Loaded comes again when the page is returned to from the history, so the list is
+            // refilled rather than added to.
+            _splitApps.Clear();
             foreach (SplitApp a in SplitTunnelService.Load())
                 _splitApps.Add(a);
             SplitAppList.ItemsSource = _splitApps;
@@ -97,7 +100,8 @@ namespace Lanratra.VPN
         private void SelectProtocol(string protocol)
         {
             ProtocolWireGuard.IsChecked = protocol == "WireGuard";
-            ProtocolOpenVpn.IsChecked = protocol == "OpenVPN";
+            // ProtocolPage stores "OpenVPN UDP" and "OpenVPN TCP/443"; both are OpenVPN here.
+            ProtocolOpenVpn.IsChecked = protocol != null && protocol.StartsWith("OpenVPN");
             // Any other value, including null or an unknown name, selects Automatic.
             ProtocolAutomatic.IsChecked = !ProtocolWireGuard.IsChecked.Value
                                           && !ProtocolOpenVpn.IsChecked.Value;

@@ -41,14 +41,16 @@ namespace Lanratra.VPN.Networking
             var tasks = new[] { wgTask, udpTask, tcpTask };
             var results = new ProbeResult[3];
             var completedCount = 0;
+            var pending = tasks.ToList();
 
-            while (tasks.Any(t => !t.IsCompleted) && completedCount < tasks.Length)
+            while (completedCount < tasks.Length)
             {
                 try
                 {
-                    // Only still-running tasks are passed, so one that already finished is never
-                    // picked twice; with all three pending, the first to complete wins this round.
-                    var completedTask = await Task.WhenAny(tasks.Where(t => !t.IsCompleted));
+                    // Only outcomes not yet read are passed, so each is read once, also when
+                    // several probes finish together; the first to complete wins this round.
+                    var completedTask = await Task.WhenAny(pending);
+                    pending.Remove(completedTask);
                     // Awaiting the completed task rethrows a probe fault or cancellation, which
                     // lands in the catches below rather than yielding a result.
                     var result = await completedTask;
@@ -76,7 +78,7 @@ namespace Lanratra.VPN.Networking
                     if (result.Ok && result.Protocol == VpnProtocol.OpenVpnUdp)
                     {
                         // Give WireGuard 500ms more to complete if it hasn't
-                        var remainingWg = tasks.FirstOrDefault(t => t == wgTask && !t.IsCompleted);
+                        var remainingWg = pending.Contains(wgTask) ? wgTask : null;
                         if (remainingWg != null)
                         {
                             // The 500 ms grace period stacks on whatever the 5 s global budget has

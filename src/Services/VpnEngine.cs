@@ -743,8 +743,8 @@ namespace Lanratra.VPN.Services
             if (key.Length == 0 || key == "AUTOMATIC" || key == "AUTO") return null;
 
             string slug = key.Contains("WIREGUARD") ? "WIREGUARD"
-                        : key.Contains("OPENVPN") ? "UDP"
                         : key.Contains("TCP") ? "TCP"
+                        : key.Contains("OPENVPN") ? "UDP"
                         : key.Contains("UDP") ? "UDP"
                         : key.Contains("IKEV") ? "IKEV"
                         : key;
