@@ -330,9 +330,8 @@ namespace Lanratra.VPN.Services
                 // currently shows MenuPage; otherwise it does nothing.
                 var mainWindow = Application.Current.MainWindow as MainContainerWindow;
 
-                // The main content frame is the main window's content; MenuPage is navigated into it.
-                if (mainWindow?.Content is Frame mainFrame
-                    && mainFrame.Content is Pages.MenuPage menuPage)
+                // MenuPage is navigated into the main window's MainFrame.
+                if (mainWindow?.MainFrame?.Content is Pages.MenuPage menuPage)
                 {
 
                     // Refresh the subscription data
