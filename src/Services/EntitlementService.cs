@@ -83,6 +83,8 @@ namespace Lanratra.VPN.Services
                 var shouldShowPopup = await subscriptionService.ShouldShowSubscriptionPopupAsync(token);
                 // false requests no forced refresh, so a cached subscription may be used here.
                 var currentSub = await subscriptionService.GetCurrentSubscriptionAsync(token, false);
+                // None of the three calls answered: the backend is out of reach, which is Unknown.
+                if (trialStatus == null && !shouldShowPopup && currentSub == null) return result;
                 result.SubscriptionResponse = currentSub;
                 result.Subscription = currentSub?.Data?.Subscription;
 
