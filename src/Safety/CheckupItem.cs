@@ -1,5 +1,10 @@
 namespace Lanratra.VPN.Safety
 {
+    internal enum CheckupState { Unknown, Good, Warning, Problem }
+
+    /// <summary>What a row's fix button does (SecurityCheckupService.PerformFix).</summary>
+    internal enum CheckupFix { None, Connect, KillSwitch, WifiGuard, Antivirus, Firewall, WindowsUpdate, SignIn, Encryption }
+
     /// <summary>One row of the checkup.</summary>
     internal sealed class CheckupItem
     {

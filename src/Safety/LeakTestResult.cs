@@ -2,6 +2,9 @@ using System.Collections.Generic;
 
 namespace Lanratra.VPN.Safety
 {
+    /// <summary>Unknown comes first, so it is the default of a row no check has set.</summary>
+    internal enum LeakTestState { Unknown, Good, Warning, Bad }
+
     internal sealed class LeakTestItem
     {
         public LeakTestItem(string key, string title)

@@ -35,6 +35,9 @@ namespace Lanratra.VPN.Safety
         internal List<LinkCheckFinding> Items { get; set; } = new List<LinkCheckFinding>();
     }
 
+    /// <summary>How much a finding matters: Caution draws amber, Danger red.</summary>
+    internal enum LinkCheckSeverity { Caution, Danger }
+
     /// <summary>
     /// One finding about a link.
     /// </summary>

@@ -2,6 +2,8 @@ using System;
 
 namespace Lanratra.VPN.Safety
 {
+    internal enum SpeedTestPhase { Ping, Download, Upload, Done }
+
     // A progress update from the background test.
     internal sealed class SpeedTestProgress
     {

@@ -48,6 +48,8 @@ namespace Lanratra.VPN.Services
             // Seeds the phase before the handlers are attached, so the first event compares with
             // the real state rather than Off.
             _phase = ConnectionStateService.State;
+            // Loads the trusted networks now, and with them SafetyStore's record of protected time.
+            _ = SafetyStore.Data;
             NetworkChange.NetworkAddressChanged += (s, e) => { _ = CheckAsync(); };
             ConnectionStateService.Changed += OnStateChanged;
             Properties.Settings.Default.PropertyChanged += OnSettingChanged;
