@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using Atom.Core.Models;
 using Lanratra.VPN.Controls;
 using Lanratra.VPN.Helpers;
@@ -19,6 +20,9 @@ namespace Lanratra.VPN
     {
         /// <summary>Counts the trial's data while a tunnel is up.</summary>
         private static readonly DataUsageTracker Usage = new DataUsageTracker();
+
+        /// <summary>Reads the tunnel's byte totals for the count while the tunnel is up.</summary>
+        private readonly DispatcherTimer _usageTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
 
         /// <summary>
         /// How old a stored allow may be to stand in while the backend can't be reached: the day
@@ -44,6 +48,7 @@ namespace Lanratra.VPN
             VpnEngine.Located += location => Dispatcher.BeginInvoke(new Action(() => ConnectionStateService.Describe(
                 ConnectionStateService.ServerName ?? location.Country?.Name, location.Ip, ConnectionStateService.Protocol)));
             VpnEngine.ResumeRequested += Resume;
+            _usageTimer.Tick += (s, e) => CountUsage();
             Usage.DataLimitReached += (s, e) => Dispatcher.BeginInvoke(new Action(async () =>
             {
                 InvalidateSubscriptionCache();
@@ -252,13 +257,34 @@ namespace Lanratra.VPN
                 {
                     Usage.StartTracking();
                     _ = Usage.RefreshUsageFromBackendAsync(AuthTokenManager.CurrentToken);
+                    _usageTimer.Start();
                 }
                 else if (_shown == ConnectPhase.On)
+                {
+                    _usageTimer.Stop();
                     _ = Usage.StopTrackingAsync(AuthTokenManager.CurrentToken, _isTrial == true);
+                }
                 LocationsService.SetCurrent(_dedicated ? null : _country, state, _city);
                 _shown = state;
             }
             Render();
+        }
+
+        /// <summary>Hands the tunnel adapters' byte totals to the data count.</summary>
+        private static void CountUsage()
+        {
+            try
+            {
+                long received = 0, sent = 0;
+                foreach (var adapter in VpnEngine.TunnelInterfaces())
+                {
+                    var stats = adapter.GetIPv4Statistics();
+                    received += stats.BytesReceived;
+                    sent += stats.BytesSent;
+                }
+                Usage.UpdateStats(received, sent, _isTrial == true);
+            }
+            catch (Exception ex) { VpnLog.Write("Data usage not read: " + ex.Message, "Warning"); }
         }
 
         private void Render()

@@ -414,7 +414,7 @@ namespace Lanratra.VPN.Safety
             };
         }
 
-        private static string SecurityLabel(WifiNetwork network)
+        internal static string SecurityLabel(WifiNetwork network)
         {
             // The authentication text is checked from most specific to least, so "WPA2" is not
             // reported as plain "WPA".

@@ -81,6 +81,37 @@ namespace Lanratra.VPN.Services
         }
 
         /// <summary>
+        /// Takes the tunnel's running byte totals. The first reading of a session is its baseline,
+        /// and totals that fall (a new adapter) start a new one. Every UPDATES_PER_SAVE readings
+        /// the session's data joins the saved total; a trial that reaches its cap raises
+        /// DataLimitReached once.
+        /// </summary>
+        public void UpdateStats(long bytesReceived, long bytesSent, bool isTrial)
+        {
+            if (!_isTracking) return;
+
+            bool baseline = (_lastBytesReceived == 0 && _lastBytesSent == 0)
+                || bytesReceived < _lastBytesReceived || bytesSent < _lastBytesSent;
+            if (!baseline)
+                _packetTotalGB += BytesToGB(bytesReceived - _lastBytesReceived + bytesSent - _lastBytesSent);
+            _lastBytesReceived = bytesReceived;
+            _lastBytesSent = bytesSent;
+
+            if (++_updateCounter >= UPDATES_PER_SAVE)
+            {
+                CurrentUsageGB += _packetTotalGB;
+                _packetTotalGB = 0;
+                _updateCounter = 0;
+            }
+
+            if (isTrial && !_limitReached && CurrentUsageGB + _packetTotalGB >= TRIAL_DATA_LIMIT_GB)
+            {
+                _limitReached = true;
+                OnDataLimitReached(CurrentUsageGB + _packetTotalGB, TRIAL_DATA_LIMIT_GB);
+            }
+        }
+
+        /// <summary>
         /// Zeroes the persisted total too, and saves it at once through the setter.
         /// </summary>
         public void ResetUsage()

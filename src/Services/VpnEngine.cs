@@ -1216,8 +1216,11 @@ namespace Lanratra.VPN.Services
         }
 
         /// <summary>True when an adapter that looks like a VPN tunnel is up.</summary>
-        private static bool TunnelInterfaceUp() =>
-            NetworkInterface.GetAllNetworkInterfaces().Any(n =>
+        private static bool TunnelInterfaceUp() => TunnelInterfaces().Any();
+
+        /// <summary>The adapters that look like a VPN tunnel and are up.</summary>
+        internal static IEnumerable<NetworkInterface> TunnelInterfaces() =>
+            NetworkInterface.GetAllNetworkInterfaces().Where(n =>
                 n.OperationalStatus == OperationalStatus.Up &&
                 (n.NetworkInterfaceType == NetworkInterfaceType.Ppp ||
                  Regex.IsMatch(n.Description ?? "", "WireGuard|Wintun|TAP-", RegexOptions.IgnoreCase)));

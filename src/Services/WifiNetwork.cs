@@ -34,30 +34,10 @@ namespace Lanratra.VPN.Services
         public bool IsRisky => Security == WifiSecurity.Open || Security == WifiSecurity.Wep;
 
         /// <summary>
-        /// The security as a label that opens a sentence, in the same words as Pilot's, e.g.
+        /// The security as a label that opens a sentence, Pilot's own wording, e.g.
         /// "Password protected (WPA2)".
         /// </summary>
-        public string SecurityText
-        {
-            get
-            {
-                // Checked from most specific to least, so "WPA2" is not reported as plain "WPA".
-                string auth = (Authentication ?? "").ToUpperInvariant();
-                switch (Security)
-                {
-                    case WifiSecurity.Open: return "Open network, not encrypted";
-                    case WifiSecurity.Wep: return "WEP, an outdated lock that's easy to break";
-                    case WifiSecurity.Enterprise: return "Enterprise sign-in (WPA Enterprise)";
-                    case WifiSecurity.Personal:
-                        if (auth.Contains("OWE")) return "Encrypted open network (OWE)";
-                        if (auth.Contains("WPA3")) return "Password protected (WPA3)";
-                        if (auth.Contains("WPA2")) return "Password protected (WPA2)";
-                        if (auth.Contains("WPA")) return "Password protected (WPA)";
-                        return "Password protected";
-                    default: return "Security type unknown";
-                }
-            }
-        }
+        public string SecurityText => Lanratra.VPN.Safety.PilotService.SecurityLabel(this);
 
         /// <summary>
         /// The same label as it reads after "“name”: ", e.g. "password protected (WPA2)"; WEP keeps

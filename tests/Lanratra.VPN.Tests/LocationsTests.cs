@@ -132,5 +132,28 @@ namespace Lanratra.VPN.Tests
             Assert.Equal("{\"userId\":\"u1\",\"usage\":{\"used\":1.5,\"limit\":5.0}}", put.Body);
             Assert.Equal("Bearer tok", put.Authorization);
         }
+
+        [Fact]
+        public void DataUsage_CountsTunnelBytesFromABaseline_SavesEveryFifthReading_AndStopsATrialAtItsCap()
+        {
+            const long GB = 1024L * 1024 * 1024;
+            var tracker = new DataUsageTracker();
+            Settings.Default.CumulativeUsageGB = 4m;
+            int raised = 0;
+            tracker.DataLimitReached += (s, e) => raised++;
+
+            tracker.UpdateStats(10 * GB, 0, isTrial: true);   // not tracking: ignored
+            tracker.StartTracking();
+            tracker.UpdateStats(7 * GB, 7 * GB, isTrial: true);   // baseline
+            tracker.UpdateStats(7 * GB + GB / 4, 7 * GB + GB / 4, isTrial: true);
+            Assert.Equal(0, raised);
+            tracker.UpdateStats(GB / 2, 0, isTrial: true);   // totals fell: a new baseline
+            tracker.UpdateStats(GB, GB / 2, isTrial: true);
+            Assert.Equal(4m, tracker.CurrentUsageGB);
+            Assert.Equal(1, raised);
+            tracker.UpdateStats(GB, GB / 2, isTrial: true);
+            Assert.Equal(5.5m, tracker.CurrentUsageGB);
+            Assert.Equal(1, raised);
+        }
     }
 }
