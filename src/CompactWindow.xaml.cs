@@ -200,6 +200,8 @@ namespace Lanratra.VPN
         {
             // Escape expands to the main window rather than dismissing it.
             if (e.Key == Key.Escape) Expand();
+            // The power button's shortcut, as its tooltip says.
+            else if (e.Key == Key.C && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift)) Power_Click(sender, e);
         }
     }
 }
