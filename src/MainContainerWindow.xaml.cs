@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -246,8 +245,7 @@ namespace Lanratra.VPN
                 Width = s.WindowWidth;
                 Height = s.WindowHeight;
             }
-            if (s.WindowLeft >= 0 && s.WindowTop >= 0 && Forms.Screen.AllScreens.Any(
-                    screen => screen.WorkingArea.Contains((int)s.WindowLeft, (int)s.WindowTop)))
+            if (s.WindowLeft >= 0 && s.WindowTop >= 0 && SplashScreen.IsOnAScreen(s.WindowLeft, s.WindowTop))
             {
                 WindowStartupLocation = WindowStartupLocation.Manual;
                 Left = s.WindowLeft;

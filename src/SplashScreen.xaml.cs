@@ -341,7 +341,7 @@ namespace Lanratra.VPN
 
         // A saved position only counts if it would be visible (off a removed
         // monitor, start where the main window would have).
-        private static bool IsOnAScreen(double left, double top)
+        internal static bool IsOnAScreen(double left, double top)
         {
             var point = new System.Drawing.Point((int)left, (int)top);
             foreach (var screen in System.Windows.Forms.Screen.AllScreens)
