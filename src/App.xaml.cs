@@ -14,10 +14,9 @@ namespace Lanratra.VPN
         protected override void OnStartup(StartupEventArgs e)
         {
             // The elevated copy that VpnEngine starts with --stop-tunnels stops the named services
-            // and exits without starting a client.
+            // and exits without starting a client, so only a normal start names the splash.
             if (e.Args.Length > 0 && e.Args[0] == "--stop-tunnels")
             {
-                StartupUri = null;
                 foreach (string name in e.Args.Skip(1))
                 {
                     try
@@ -33,6 +32,7 @@ namespace Lanratra.VPN
                 Shutdown();
                 return;
             }
+            StartupUri = new Uri("SplashScreen.xaml", UriKind.Relative);
             base.OnStartup(e);
         }
     }

@@ -56,7 +56,6 @@ namespace Lanratra.VPN
                 }
 
                 ActivityLogService.LogUserLogin();
-                SubscriptionSyncService.Start();
                 await OfferRestoreAsync();
                 OpenMainPage();
             }

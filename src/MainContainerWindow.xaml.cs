@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Navigation;
 using Lanratra.VPN.Helpers;
 using Lanratra.VPN.Properties;
@@ -110,11 +109,7 @@ namespace Lanratra.VPN
             _home.TakePick();
         }
 
-        public void NavigateToLoginPage()
-        {
-            PolicyService.Preload();
-            Navigate(new LoginPage());
-        }
+        public void NavigateToLoginPage() => Navigate(new LoginPage());
 
         public void NavigateToChoosePlanPage() => Navigate(new ChoosePlanPage());
         public void NavigateToSettingsPage() => Navigate(new SettingsPage());
@@ -174,10 +169,10 @@ namespace Lanratra.VPN
             ShowFromTray();
         }
 
-        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+        /// <summary>Swaps the main window for the compact one.</summary>
+        private void CompactButton_Click(object sender, RoutedEventArgs e)
         {
-            if (e.Key != Key.C || Keyboard.Modifiers != (ModifierKeys.Control | ModifierKeys.Shift) || _compact != null) return;
-            e.Handled = true;
+            if (_compact != null) return;
             _compact = new CompactWindow();
             _compact.Closed += (s, a) => { if (_compact == s) _compact = null; };
             _compact.Show();
@@ -217,20 +212,22 @@ namespace Lanratra.VPN
         }
 
         /// <summary>
-        /// Signs out: the activity log, the stored session (already gone on a 401), the
-        /// background sync, then the login page while the tunnel closes.
+        /// Signs out: the activity log, the tunnel and its data count while the session is still
+        /// there, the stored session (already gone on a 401), the background sync, then the login
+        /// page.
         /// </summary>
         public async void LogOut()
         {
             ActivityLogService.LogUserLogout();
-            if (AuthTokenManager.IsLoggedIn) AuthTokenManager.Logout();
-            SubscriptionSyncService.Stop();
-            NavigateToLoginPage();
             try
             {
                 if (ConnectionStateService.State != ConnectPhase.Off) await VpnEngine.StopAsync();
+                await _home.EndSessionAsync();
             }
             catch (Exception ex) { VpnLog.Write("Closing the tunnel on sign-out failed: " + ex.Message, "Warning"); }
+            if (AuthTokenManager.IsLoggedIn) AuthTokenManager.Logout();
+            SubscriptionSyncService.Stop();
+            NavigateToLoginPage();
         }
 
         // -------------------------------------------------------------------

@@ -32,8 +32,11 @@ namespace Lanratra.VPN
 
         private static Task _engine;
 
-        /// <summary>Null until this run has asked the backend itself.</summary>
+        /// <summary>Null until this run has asked the backend itself, and again after a sign-out.</summary>
         private static bool? _isTrial;
+
+        /// <summary>The last end of a data count, with its save and sync.</summary>
+        private static Task _usageSaved = Task.CompletedTask;
 
         // The chosen location: a country (and city), the dedicated IP, or null for the
         // recommended country.
@@ -140,11 +143,15 @@ namespace Lanratra.VPN
         {
             if (ConnectionStateService.TogglesSuspended) return;
             ConnectionStateService.TogglesSuspended = true;
+            // A pick while connected comes here with the tunnel up or being set up.
+            bool up = ConnectionStateService.State == ConnectPhase.On || ConnectionStateService.State == ConnectPhase.Mid;
             ConnectionStateService.Set(ConnectPhase.Mid);
             EntitlementResult result = null;
             try
             {
                 result = await CheckAsync();
+                // Without an allow, no tunnel stays up under the Off or Err shown next.
+                if (up && !result.CanConnect) await VpnEngine.StopAsync();
                 if (result.State == EntitlementState.Unknown)
                     ConnectionStateService.Set(ConnectPhase.Err, "Lanratra couldn't check your subscription. Check your internet connection and try again.");
                 else if (!result.CanConnect)
@@ -262,12 +269,23 @@ namespace Lanratra.VPN
                 else if (_shown == ConnectPhase.On)
                 {
                     _usageTimer.Stop();
-                    _ = Usage.StopTrackingAsync(AuthTokenManager.CurrentToken, _isTrial == true);
+                    _usageSaved = Usage.StopTrackingAsync(AuthTokenManager.CurrentToken, _isTrial == true);
                 }
                 LocationsService.SetCurrent(_dedicated ? null : _country, state, _city);
                 _shown = state;
             }
             Render();
+        }
+
+        /// <summary>
+        /// Before a sign-out clears the session: ends the data count of a tunnel that has just
+        /// closed and waits for its save, then forgets this account's trial.
+        /// </summary>
+        internal Task EndSessionAsync()
+        {
+            OnStateChanged();
+            _isTrial = null;
+            return _usageSaved;
         }
 
         /// <summary>Hands the tunnel adapters' byte totals to the data count.</summary>

@@ -14,6 +14,8 @@ namespace Lanratra.VPN
     /// </summary>
     public partial class TrayFlyoutWindow : Window
     {
+        private bool _closing;
+
         /// <summary>
         /// Subscribes to a static event, so the handler is removed on Closed; otherwise the static
         /// event would keep every closed flyout alive. The first Render fills the window before it
@@ -25,6 +27,7 @@ namespace Lanratra.VPN
 
             ConnectionStateService.Changed += State_Changed;
             Closed += (s, e) => ConnectionStateService.Changed -= State_Changed;
+            Closing += (s, e) => _closing = true;
             Render();
         }
 
@@ -149,9 +152,13 @@ namespace Lanratra.VPN
         }
 
         /// <summary>
-        /// Any click outside the flyout deactivates it, and deactivation always dismisses it.
+        /// Any click outside the flyout deactivates it, and deactivation dismisses it. Closing the
+        /// active flyout deactivates it too, and a second Close would throw.
         /// </summary>
-        private void Window_Deactivated(object sender, EventArgs e) => Close();
+        private void Window_Deactivated(object sender, EventArgs e)
+        {
+            if (!_closing) Close();
+        }
 
         private void Window_KeyDown(object sender, KeyEventArgs e)
         {
