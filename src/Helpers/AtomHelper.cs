@@ -166,12 +166,27 @@ namespace Lanratra.VPN.Helpers
                         }
                     }
 
+                    if (File.Exists(CitiesCacheFile))
+                    {
+                        try
+                        {
+                            var json = File.ReadAllText(CitiesCacheFile);
+                            if (!string.IsNullOrWhiteSpace(json))
+                            {
+                                _cachedCities = Newtonsoft.Json.JsonConvert.DeserializeObject<List<City>>(json);
+                            }
+                        }
+                        catch (Newtonsoft.Json.JsonException)
+                        {
+                            try { File.Delete(CitiesCacheFile); } catch { }
+                        }
+                    }
+
                     LoadRecentLocationsFromFile();
 
                     // Preloaded is set only when both countries and protocols came from disk, so
                     // PreloadLocationDataAsync then skips the SDK fetch entirely. Smart countries
-                    // and cities may still be null at that point. Cities are written to a cache
-                    // file but never read back here.
+                    // and cities may still be null at that point.
                     if (_cachedCountries != null && _cachedProtocols != null)
                     {
                         _isLocationDataPreloaded = true;

@@ -1,5 +1,8 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Lanratra.VPN.Helpers;
 using Lanratra.VPN.Properties;
 using Lanratra.VPN.Services;
 using Xunit;
@@ -75,6 +78,24 @@ namespace Lanratra.VPN.Tests
                 LocationsService.PushRecent(name);
             Assert.Equal("Y|X|Gone|Denmark|austria", Settings.Default.RecentCountries);
             Assert.Equal(new[] { "Denmark", "Austria" }, LocationsService.Recents(5).Select(l => l.Name));
+        }
+
+        [Fact]
+        public async Task CitiesSavedByTheLastRun_AreReadBackAndShownUnderTheirCountry()
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LanratraVPN");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "cities_cache.json"),
+                "[{\"Name\":\"Vienna\",\"CountrySlug\":\"at\"},{\"Name\":\"Graz\",\"CountrySlug\":\"at\"}]");
+            AtomHelper.SetAtomManagerInstance(null);   // the start's file load
+            for (int i = 0; i < 250 && AtomHelper.PeekCities() == null; i++) await Task.Delay(20);
+
+            LocationService.ClearCache();
+            AuthTokenManager.CurrentToken = "tok";
+            using (new FakeBackend().On("GET /locations/countries/windows", 200, Countries))
+                await LocationsService.LoadAsync(true);
+            Assert.Equal(new[] { "Graz", "Vienna" }, LocationsService.Find("Austria").Cities.Select(c => c.Name));
+            Assert.False(LocationsService.Find("Germany").HasCities);
         }
 
         [Fact]
