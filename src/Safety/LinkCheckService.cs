@@ -139,8 +139,8 @@ namespace Lanratra.VPN.Safety
         }
 
         /// <summary>
-        /// A domain that is a brand's name misspelt, or with digits for letters, imitates it
-        /// (paypa1.com), as does one that puts the brand's address in front (paypal.com.example.net);
+        /// A domain that is a brand's name with digits or look-alike letters for its letters imitates
+        /// it (paypa1.com), as does one that puts the brand's address in front (paypal.com.example.net);
         /// one that only uses the name (paypal-help.com) is worth a look. The brand's own name
         /// under any ending is left alone.
         /// </summary>
@@ -152,7 +152,7 @@ namespace Lanratra.VPN.Safety
             string plain = Plain(name);
             foreach (var brand in Brands)
             {
-                if (plain == brand.Key || (brand.Key.Length >= 5 && Math.Abs(name.Length - brand.Key.Length) <= 1 && Distance(plain, brand.Key) == 1))
+                if (plain == brand.Key)
                 {
                     items.Add(new LinkCheckFinding(LinkCheckSeverity.Danger, "Imitates " + brand.Value,
                         "“" + domain + "” looks like " + brand.Value + "'s address, but it isn't.", "lookalike"));
@@ -191,24 +191,6 @@ namespace Lanratra.VPN.Safety
         {
             return label.Replace("-", "").Replace("rn", "m").Replace("vv", "w").Replace('0', 'o').Replace('1', 'l')
                 .Replace('3', 'e').Replace('4', 'a').Replace('5', 's').Replace('7', 't').Replace('8', 'b');
-        }
-
-        private static int Distance(string a, string b)
-        {
-            var row = new int[b.Length + 1];
-            for (int j = 0; j <= b.Length; j++) row[j] = j;
-            for (int i = 1; i <= a.Length; i++)
-            {
-                int diagonal = row[0];
-                row[0] = i;
-                for (int j = 1; j <= b.Length; j++)
-                {
-                    int above = row[j];
-                    row[j] = Math.Min(Math.Min(row[j] + 1, row[j - 1] + 1), diagonal + (a[i - 1] == b[j - 1] ? 0 : 1));
-                    diagonal = above;
-                }
-            }
-            return row[b.Length];
         }
 
         /// <summary>The address without its tracking tags (utm_… and the ad-click ids), or null when it has none.</summary>

@@ -4,7 +4,8 @@ using Lanratra.VPN.Models;
 
 namespace Lanratra.VPN.Safety
 {
-    public enum PilotCheckState { None, Pending, Running, Good, Warning, Bad, Skipped }
+    /// <summary>A check's row state. None and Pending are one value: the row has not started.</summary>
+    public enum PilotCheckState { None, Pending = None, Running, Good, Warning, Bad, Skipped }
 
     /// <summary>What a Pilot report offers to turn on (PilotService.Perform).</summary>
     public enum PilotAction { None, Connect, WifiGuard, KillSwitch }

@@ -134,11 +134,11 @@ namespace Lanratra.VPN.Safety
             Save();
         }
 
-        /// <summary>Wi-Fi names are matched exactly, as Windows reports them.</summary>
+        /// <summary>Wi-Fi names are matched ignoring case, as the Wi-Fi Guard page marks them.</summary>
         public static bool IsTrusted(string ssid)
         {
             if (string.IsNullOrEmpty(ssid)) return false;
-            lock (Gate) return Data.TrustedNetworks.Contains(ssid, StringComparer.Ordinal);
+            lock (Gate) return Data.TrustedNetworks.Contains(ssid, StringComparer.OrdinalIgnoreCase);
         }
 
         public static void SetTrusted(string ssid, bool trusted)
@@ -147,7 +147,7 @@ namespace Lanratra.VPN.Safety
             lock (Gate)
             {
                 if (trusted) Data.TrustedNetworks.Add(ssid);
-                else Data.TrustedNetworks.RemoveAll(n => string.Equals(n, ssid, StringComparison.Ordinal));
+                else Data.TrustedNetworks.RemoveAll(n => string.Equals(n, ssid, StringComparison.OrdinalIgnoreCase));
             }
             Save();
         }

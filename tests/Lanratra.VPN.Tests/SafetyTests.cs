@@ -28,6 +28,9 @@ namespace Lanratra.VPN.Tests
         [InlineData("https://xn--mnchen-3ya.de/", "clean", "")]
         [InlineData("https://paypal.com.account-check.net/", "dangerous", "brandPrefix")]
         [InlineData("https://apple.stackexchange.com/", "clean", "")]
+        [InlineData("https://apply.com/", "clean", "")]
+        [InlineData("https://ample.com/", "clean", "")]
+        [InlineData("https://cloud.com/", "clean", "")]
         public void Inspect_GivesTheVerdictOfItsFindings(string link, string verdict, string keys)
         {
             LinkReport report = LinkCheckService.Inspect(link);
@@ -176,7 +179,7 @@ namespace Lanratra.VPN.Tests
     public class SafetyStoreTests
     {
         [Fact]
-        public void TrustedNetworks_MatchExactly_AreSaved_AndRaiseChanged()
+        public void TrustedNetworks_MatchIgnoringCase_AreSaved_AndRaiseChanged()
         {
             int changes = 0;
             EventHandler count = (s, e) => changes++;
@@ -184,15 +187,14 @@ namespace Lanratra.VPN.Tests
             try
             {
                 SafetyStore.SetTrusted("Home Wi-Fi", true);
-                SafetyStore.SetTrusted("Home Wi-Fi", true);
-                Assert.True(SafetyStore.IsTrusted("Home Wi-Fi"));
-                Assert.False(SafetyStore.IsTrusted("home wi-fi"));
+                SafetyStore.SetTrusted("HOME WI-FI", true);
+                Assert.True(SafetyStore.IsTrusted("home wi-fi"));
                 Assert.False(SafetyStore.IsTrusted(null));
                 Assert.Single(SafetyStore.Data.TrustedNetworks, "Home Wi-Fi");
                 string file = Path.Combine(TestEnvironment.Home, ".config", "LanratraVPN", "safety.json");
                 Assert.Contains("Home Wi-Fi", File.ReadAllText(file));
 
-                SafetyStore.SetTrusted("Home Wi-Fi", false);
+                SafetyStore.SetTrusted("home wi-fi", false);
                 Assert.False(SafetyStore.IsTrusted("Home Wi-Fi"));
                 Assert.Equal(2, changes);
             }
