@@ -76,7 +76,7 @@ namespace Lanratra.VPN
         // Back button navigation
         private void BackButton_Click(object sender, RoutedEventArgs e)
         {
-            if (NavigationService.CanGoBack)
+            if (NavigationService?.CanGoBack == true)
                 NavigationService.GoBack();
         }
 
