@@ -71,6 +71,7 @@ namespace Lanratra.VPN
                 // while the fetch runs.
                 SectionList.ItemsSource = null;
                 IndexList.ItemsSource = null;
+                _current = null;
                 DocVersion.Text = "EVTALIO Technologies OÜ";
                 DocStatus.Text = "Fetching the current version…";
                 DocStatus.Visibility = Visibility.Visible;
