@@ -821,7 +821,7 @@ namespace Lanratra.VPN.Safety
                 ToastService.Show("Pilot couldn't do that. Try again in a moment.", false);
                 return;
             }
-            if (ok || action == PilotAction.KillSwitch) return;
+            if (ok) return;
             button.Content = "Done";
             button.IsEnabled = false;
             ToastService.Show(PilotService.DoneText(action), false);
