@@ -404,8 +404,11 @@ namespace Lanratra.VPN.Safety
             else if (result.Unsure)
             {
                 result.Headline = "No leaks found so far";
-                result.Summary = "Websites see a Lanratra address. We couldn't confirm "
-                               + (incomplete ? "where your lookups go." : "who sees your IPv6 address.")
+                result.Summary = (ip.State == LeakTestState.Unknown
+                                     ? "We couldn't confirm which address websites see"
+                                       + (dnsItem.State == LeakTestState.Unknown ? " or where your lookups go." : ".")
+                                     : "Websites see a Lanratra address. We couldn't confirm "
+                                       + (incomplete ? "where your lookups go." : "who sees your IPv6 address."))
                                + " Test again in a moment.";
             }
             else if (vpn)
