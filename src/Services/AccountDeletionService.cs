@@ -248,6 +248,8 @@ namespace Lanratra.VPN.Services
         {
             if (token == null || token.Type == JTokenType.Null)
                 return null;
+            if (token.Type == JTokenType.Date)
+                return token.Value<DateTime>().ToLocalTime();
             DateTime parsed;
             // A value without an offset is read as UTC, and the result is local time. A missing
             // token, JSON null or unparseable text gives null.
