@@ -186,11 +186,12 @@ namespace Lanratra.VPN.Services
             var backend = error?.Message ?? string.Empty;
             var lower = backend.ToLowerInvariant();
 
-            // Checks run in order, so an "already exists" message that names a username still maps
-            // to the email field.
+            // Checks run in order; an "already exists" message that names a username is left to
+            // the username check.
             if (error != null && error.Is("EMAIL_EXISTS", "EMAIL_ALREADY_EXISTS", "USER_EXISTS", "DUPLICATE_EMAIL")
-                || (lower.Contains("email") && lower.Contains("already"))
-                || lower.Contains("already exists") || lower.Contains("user already"))
+                || (!lower.Contains("username")
+                    && ((lower.Contains("email") && lower.Contains("already"))
+                        || lower.Contains("already exists") || lower.Contains("user already"))))
             {
                 field = "email";
                 return "This email is already registered. Try signing in instead, or use a different email.";

@@ -25,6 +25,9 @@ namespace Lanratra.VPN.Tests
             Assert.Equal("email", field);
             ApiErrors.RegistrationMessage(ApiErrors.Parse(400, "{\"error\":\"USERNAME_TAKEN\"}"), out field);
             Assert.Equal("username", field);
+            // "Already exists" naming a username is the username field, not the email.
+            ApiErrors.RegistrationMessage(ApiErrors.Parse(409, "{\"message\":\"Username already exists\"}"), out field);
+            Assert.Equal("username", field);
             // Without a message the status decides; a 409 is the email.
             Assert.Equal("Email already exists", ApiErrors.RegistrationMessage(ApiErrors.Parse(409, ""), out field));
             Assert.Equal("email", field);
