@@ -97,7 +97,14 @@ namespace Lanratra.VPN.Services
 					return false;
 
 				// Wait a bit before checking again
-				await Task.Delay(200, _pending.Token).ConfigureAwait(false);
+				try
+				{
+					await Task.Delay(200, _pending.Token).ConfigureAwait(false);
+				}
+				catch (OperationCanceledException)
+				{
+					return false;
+				}
 			}
 
 			using var cts = CancellationTokenSource.CreateLinkedTokenSource(_pending.Token, ct);
@@ -144,7 +151,14 @@ namespace Lanratra.VPN.Services
 					return default;
 
 				// Wait a bit before checking again
-				await Task.Delay(200, _pending.Token).ConfigureAwait(false);
+				try
+				{
+					await Task.Delay(200, _pending.Token).ConfigureAwait(false);
+				}
+				catch (OperationCanceledException)
+				{
+					return default;
+				}
 			}
 
 			using var cts = CancellationTokenSource.CreateLinkedTokenSource(_pending.Token, ct);
@@ -249,6 +263,7 @@ namespace Lanratra.VPN.Services
 			try
 			{
 				_pending?.Cancel();
+				_pending = new CancellationTokenSource();
 			}
 			catch { }
 		}
