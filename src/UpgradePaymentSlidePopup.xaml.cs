@@ -83,6 +83,7 @@ namespace Lanratra.VPN
                     else
                     {
                         var originalContent = mainWindow?.Content as FrameworkElement;
+                        mainWindow.Content = null;
                         var newGrid = new Grid();
                         newGrid.Children.Add(originalContent);
                         newGrid.Children.Add(popup);
