@@ -95,7 +95,7 @@ namespace Lanratra.VPN.Services
                 if (!sessionResponse.Success || sessionResponse.Data == null)
                 {
                     // Reseller-managed, mid-term lock: the account's plan is billed by its reseller and plan
-                    // changes are locked for this period. Surface it like the referral-lock case (the §18
+                    // changes are locked for this period. Surface it like the referral-lock case (the
                     // "Contact your reseller" prompt) rather than a generic error string.
                     if (sessionResponse.Code == "BILLED_ELSEWHERE" && sessionResponse.Data?.Billing?.IsReseller == true)
                     {
@@ -251,7 +251,7 @@ namespace Lanratra.VPN.Services
 
         /// <summary>
         /// The account's current reseller line, if it is reseller-billed. Checked before a plan purchase so
-        /// the customer gets the reseller's own contact details (§18) instead of an internal error.
+        /// the customer gets the reseller's own contact details instead of an internal error.
         /// </summary>
         internal static async Task<string> ResellerContactAsync()
         {
