@@ -114,73 +114,10 @@ namespace Lanratra.VPN.Helpers
                 {
                     Directory.CreateDirectory(AppDataFolder);
 
-                    if (File.Exists(CountriesCacheFile))
-                    {
-                        try
-                        {
-                            var json = File.ReadAllText(CountriesCacheFile);
-                            if (!string.IsNullOrWhiteSpace(json))
-                            {
-                                _cachedCountries = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Country>>(json);
-                            }
-                        }
-                        catch (Newtonsoft.Json.JsonException)
-                        {
-                            // A file that cannot be parsed is deleted, so the next save rewrites
-                            // it instead of failing on every start. Read or IO errors are not
-                            // caught here; they fall through to the outer catch, which abandons
-                            // the rest of the load.
-                            try { File.Delete(CountriesCacheFile); } catch { }
-                        }
-                    }
-
-                    if (File.Exists(SmartCountriesCacheFile))
-                    {
-                        try
-                        {
-                            var json = File.ReadAllText(SmartCountriesCacheFile);
-                            if (!string.IsNullOrWhiteSpace(json))
-                            {
-                                _cachedSmartCountries = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Country>>(json);
-                            }
-                        }
-                        catch (Newtonsoft.Json.JsonException)
-                        {
-                            try { File.Delete(SmartCountriesCacheFile); } catch { }
-                        }
-                    }
-
-                    if (File.Exists(ProtocolsCacheFile))
-                    {
-                        try
-                        {
-                            var json = File.ReadAllText(ProtocolsCacheFile);
-                            if (!string.IsNullOrWhiteSpace(json))
-                            {
-                                _cachedProtocols = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Protocol>>(json);
-                            }
-                        }
-                        catch (Newtonsoft.Json.JsonException)
-                        {
-                            try { File.Delete(ProtocolsCacheFile); } catch { }
-                        }
-                    }
-
-                    if (File.Exists(CitiesCacheFile))
-                    {
-                        try
-                        {
-                            var json = File.ReadAllText(CitiesCacheFile);
-                            if (!string.IsNullOrWhiteSpace(json))
-                            {
-                                _cachedCities = Newtonsoft.Json.JsonConvert.DeserializeObject<List<City>>(json);
-                            }
-                        }
-                        catch (Newtonsoft.Json.JsonException)
-                        {
-                            try { File.Delete(CitiesCacheFile); } catch { }
-                        }
-                    }
+                    ReadCacheFile(CountriesCacheFile, ref _cachedCountries);
+                    ReadCacheFile(SmartCountriesCacheFile, ref _cachedSmartCountries);
+                    ReadCacheFile(ProtocolsCacheFile, ref _cachedProtocols);
+                    ReadCacheFile(CitiesCacheFile, ref _cachedCities);
 
                     LoadRecentLocationsFromFile();
 
@@ -289,6 +226,30 @@ namespace Lanratra.VPN.Helpers
                 {
                 }
             });
+        }
+
+        /// <summary>
+        /// Reads one cache file into target; a missing or blank file leaves target as it is.
+        /// </summary>
+        private static void ReadCacheFile<T>(string path, ref List<T> target)
+        {
+            if (!File.Exists(path)) return;
+            try
+            {
+                var json = File.ReadAllText(path);
+                if (!string.IsNullOrWhiteSpace(json))
+                {
+                    target = Newtonsoft.Json.JsonConvert.DeserializeObject<List<T>>(json);
+                }
+            }
+            catch (Newtonsoft.Json.JsonException)
+            {
+                // A file that cannot be parsed is deleted, so the next save rewrites
+                // it instead of failing on every start. Read or IO errors are not
+                // caught here; they fall through to the caller's catch, which abandons
+                // the rest of the load.
+                try { File.Delete(path); } catch { }
+            }
         }
 
         private static void LoadRecentLocationsFromFile()
