@@ -236,19 +236,8 @@ namespace Lanratra.VPN
 
         private void RestorePlacement()
         {
-            var s = Settings.Default;
-            if (s.WindowWidth >= 900 && s.WindowHeight >= 600)
-            {
-                Width = s.WindowWidth;
-                Height = s.WindowHeight;
-            }
-            if (s.WindowLeft >= 0 && s.WindowTop >= 0 && SplashScreen.IsOnAScreen(s.WindowLeft, s.WindowTop))
-            {
-                WindowStartupLocation = WindowStartupLocation.Manual;
-                Left = s.WindowLeft;
-                Top = s.WindowTop;
-            }
-            if (s.WindowMaximised) WindowState = WindowState.Maximized;
+            SplashScreen.ApplySavedBounds(this, Settings.Default);
+            if (Settings.Default.WindowMaximised) WindowState = WindowState.Maximized;
         }
 
         private void SavePlacement()

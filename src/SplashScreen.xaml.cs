@@ -316,22 +316,7 @@ namespace Lanratra.VPN
                 var settings = Properties.Settings.Default;
                 // A maximised main window leaves the splash at its XAML size, centred.
                 if (settings.WindowMaximised) return;
-
-                // Smaller saved sizes are ignored and the 1100×700 XAML size is kept.
-                if (settings.WindowWidth >= 900 && settings.WindowHeight >= 600)
-                {
-                    Width = settings.WindowWidth;
-                    Height = settings.WindowHeight;
-                }
-
-                // Only the top-left corner is tested, and negative coordinates are never restored,
-                // even when a screen lies there.
-                if (settings.WindowLeft >= 0 && settings.WindowTop >= 0 && IsOnAScreen(settings.WindowLeft, settings.WindowTop))
-                {
-                    WindowStartupLocation = WindowStartupLocation.Manual;
-                    Left = settings.WindowLeft;
-                    Top = settings.WindowTop;
-                }
+                ApplySavedBounds(this, settings);
             }
             catch (Exception ex)
             {
@@ -339,9 +324,29 @@ namespace Lanratra.VPN
             }
         }
 
+        /// <summary>The saved size and position, for the splash and the main window alike.</summary>
+        internal static void ApplySavedBounds(Window window, Properties.Settings settings)
+        {
+            // Smaller saved sizes are ignored and the 1100×700 XAML size is kept.
+            if (settings.WindowWidth >= 900 && settings.WindowHeight >= 600)
+            {
+                window.Width = settings.WindowWidth;
+                window.Height = settings.WindowHeight;
+            }
+
+            // Only the top-left corner is tested, and negative coordinates are never restored,
+            // even when a screen lies there.
+            if (settings.WindowLeft >= 0 && settings.WindowTop >= 0 && IsOnAScreen(settings.WindowLeft, settings.WindowTop))
+            {
+                window.WindowStartupLocation = WindowStartupLocation.Manual;
+                window.Left = settings.WindowLeft;
+                window.Top = settings.WindowTop;
+            }
+        }
+
         // A saved position only counts if it would be visible (off a removed
         // monitor, start where the main window would have).
-        internal static bool IsOnAScreen(double left, double top)
+        private static bool IsOnAScreen(double left, double top)
         {
             var point = new System.Drawing.Point((int)left, (int)top);
             foreach (var screen in System.Windows.Forms.Screen.AllScreens)
