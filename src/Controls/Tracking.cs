@@ -36,9 +36,13 @@ namespace Lanratra.VPN.Controls
             if (!(o is TextBlock tb)) return;
             string text = GetText(tb);
             double spacing = GetSpacing(tb);
-            // Empty text returns before Clear, so earlier inlines stay when Text becomes null or
-            // empty.
-            if (string.IsNullOrEmpty(text)) return;
+            // Text becoming null or empty clears the earlier inlines; a Spacing change with no
+            // Text leaves the block's own text alone.
+            if (string.IsNullOrEmpty(text))
+            {
+                if (e.Property == TextProperty) tb.Inlines.Clear();
+                return;
+            }
 
             tb.Inlines.Clear();
             if (spacing <= 0)
