@@ -279,6 +279,10 @@ namespace Lanratra.VPN
                         return;
                     }
 
+                    // The boxes are cleared first, because clearing them fires TextChanged and
+                    // ClearCodeError; the error shown below then stays.
+                    ClearOtpBoxes();
+
                     // A 400 is treated as a wrong code and anything else as server trouble. Either
                     // way the server's own message wins when it has one.
                     if (response.StatusCode == HttpStatusCode.BadRequest)
@@ -289,8 +293,6 @@ namespace Lanratra.VPN
                     {
                         ShowCodeError(MessageFrom(body, "We could not confirm the number just now. Try again in a moment."));
                     }
-
-                    ClearOtpBoxes();
                 }
             }
             catch (Exception)
