@@ -246,9 +246,9 @@ namespace Lanratra.VPN.Services
 			// Cancel pending operations on close
 			try
 			{
-				// The source is not replaced here, so calls made after a close fail until a
-				// Reconnecting event swaps it.
+				// Cancel, then give calls made after a restart a fresh source.
 				_pending?.Cancel();
+				_pending = new CancellationTokenSource();
 			}
 			catch { }
 
